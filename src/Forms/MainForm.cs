@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using PikiTTS.Models;
@@ -18,12 +19,33 @@ public sealed class MainForm : Form
     private readonly ToolStripMenuItem languageMenu = new();
     private readonly ToolStripStatusLabel status = new() { Spring = true, TextAlign = ContentAlignment.MiddleLeft };
     private readonly Panel content = new() { Dock = DockStyle.Fill };
+    private readonly PikiClient client = new();
+    private readonly Label streamIdLabel = new() { AutoSize = true, Anchor = AnchorStyles.Left };
+    private readonly TextBox streamIdBox = new() { Width = 120 };
+    private readonly Label emailLabel = new() { AutoSize = true, Anchor = AnchorStyles.Left };
+    private readonly TextBox emailBox = new() { Width = 160 };
+    private readonly Label passwordLabel = new() { AutoSize = true, Anchor = AnchorStyles.Left };
+    private readonly TextBox passwordBox = new() { Width = 120, UseSystemPasswordChar = true };
+    private readonly CheckBox rememberBox = new() { AutoSize = true };
+    private readonly Button connectButton = new() { AutoSize = true };
+    private readonly ListView commentList = new() { Dock = DockStyle.Fill, View = View.Details, FullRowSelect = true, SmallImageList = new ImageList { ImageSize = new Size(24, 24), ColorDepth = ColorDepth.Depth32Bit } };
+    private bool connected;
 
     public MainForm()
     {
         config = configStore.Load();
         Text = "PikiTTS";
         Size = new Size(config.WindowWidth, config.WindowHeight);
+        streamIdBox.Text = config.LastStreamId;
+        rememberBox.Checked = config.RememberLogin;
+        emailBox.Text = config.SavedEmail;
+        passwordBox.Text = config.SavedPassword;
+        rememberBox.CheckedChanged += (_, _) => SaveConnectionSettings();
+        connectButton.Click += async (_, _) => await ToggleConnectionAsync();
+        commentList.Columns.AddRange(new[] { new ColumnHeader { Width = 160 }, new ColumnHeader { Width = 70 }, new ColumnHeader { Width = 600 } });
+        FlowLayoutPanel connectionBar = new() { Dock = DockStyle.Top, AutoSize = true, WrapContents = false, Padding = new Padding(4) };
+        connectionBar.Controls.AddRange(new Control[] { streamIdLabel, streamIdBox, emailLabel, emailBox, passwordLabel, passwordBox, rememberBox, connectButton });
+        content.Controls.Add(commentList);
 
         pluginsMenu.Click += (_, _) => ShowPluginManager();
         foreach (LanguageOption option in LanguageCatalog.Options)
@@ -37,11 +59,12 @@ public sealed class MainForm : Form
         // Docking runs from the last control added to the first, so the strips take the edges
         // and the content fills what is left.
         Controls.Add(content);
+        Controls.Add(connectionBar);
         Controls.Add(menu);
         Controls.Add(statusStrip);
         MainMenuStrip = menu;
 
-        PluginManager = new PluginManager(config, configStore, message => OnUi(() => status.Text = message), (_, _) => { }, () => false, (_, _) => Task.CompletedTask);
+        PluginManager = new PluginManager(config, configStore, message => OnUi(() => status.Text = message), (comment, avatar) => OnUi(() => ShowAvatar(comment, avatar)), () => connected && client.IsLoggedIn, (text, token) => client.SendCommentAsync(config.LastStreamId, text, token));
         PluginManager.PluginsChanged += (_, _) => RebuildDocks();
         ApplyTexts();
         PluginManager.LoadPlugins();
@@ -54,9 +77,77 @@ public sealed class MainForm : Form
         Rectangle bounds = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
         config.WindowWidth = bounds.Width;
         config.WindowHeight = bounds.Height;
-        configStore.Save(config);
+        SaveConnectionSettings();
+        client.Dispose();
         PluginManager.Dispose();
         base.OnFormClosed(e);
+    }
+
+    /// <summary>
+    /// With an email the account logs in first; without one the stream is only read.
+    /// </summary>
+    internal async Task ToggleConnectionAsync()
+    {
+        if (connected)
+        {
+            client.Stop();
+            SetConnected(false, "Disconnected");
+            return;
+        }
+        if (streamIdBox.Text.Trim().Length == 0)
+        {
+            status.Text = T("StreamIdRequired");
+            return;
+        }
+        SaveConnectionSettings();
+        if (emailBox.Text.Trim().Length > 0)
+        {
+            try { await client.LoginAsync(emailBox.Text.Trim(), passwordBox.Text, CancellationToken.None); }
+            catch (Exception ex)
+            {
+                status.Text = ex.Message;
+                return;
+            }
+        }
+        client.Follow(config.LastStreamId, comment => OnUi(() => AddComment(comment)), message => OnUi(() => status.Text = message));
+        SetConnected(true, "Connected");
+    }
+
+    /// <summary>
+    /// The docks are rebuilt, since a dock reads whether sending is available when it is made.
+    /// </summary>
+    private void SetConnected(bool value, string message)
+    {
+        connected = value;
+        connectButton.Text = T(value ? "Disconnect" : "Connect");
+        status.Text = T(message);
+        RebuildDocks();
+    }
+
+    private void AddComment(ChatComment comment)
+    {
+        commentList.Items.Add(new ListViewItem(new[] { comment.User, comment.ReceivedAt.ToLocalTime().ToString("HH:mm:ss"), comment.Text }) { Tag = comment }).EnsureVisible();
+        PluginManager.EnqueueComment(comment);
+    }
+
+    private void ShowAvatar(ChatComment comment, Image avatar)
+    {
+        ListViewItem item = commentList.Items.Cast<ListViewItem>().LastOrDefault(i => i.Tag == comment);
+        if (item == null) return;
+        commentList.SmallImageList.Images.Add(avatar);
+        item.ImageIndex = commentList.SmallImageList.Images.Count - 1;
+    }
+
+    /// <summary>
+    /// The email and password are kept only while Remember login is checked.
+    /// </summary>
+    private void SaveConnectionSettings()
+    {
+        config.LastStreamId = streamIdBox.Text.Trim();
+        config.RememberLogin = rememberBox.Checked;
+        config.SavedEmail = rememberBox.Checked ? emailBox.Text.Trim() : string.Empty;
+        config.SavedPassword = rememberBox.Checked ? passwordBox.Text : string.Empty;
+        configStore.Save(config);
     }
 
     internal void ShowPluginManager()
@@ -77,6 +168,14 @@ public sealed class MainForm : Form
     {
         pluginsMenu.Text = T("Plugins");
         languageMenu.Text = T("Language");
+        streamIdLabel.Text = T("StreamId");
+        emailLabel.Text = T("Email");
+        passwordLabel.Text = T("Password");
+        rememberBox.Text = T("RememberLogin");
+        connectButton.Text = T(connected ? "Disconnect" : "Connect");
+        commentList.Columns[0].Text = T("User");
+        commentList.Columns[1].Text = T("Time");
+        commentList.Columns[2].Text = T("Comment");
         foreach (ToolStripMenuItem item in languageMenu.DropDownItems)
         {
             item.Checked = (string)item.Tag == PluginManager.LanguageCode;

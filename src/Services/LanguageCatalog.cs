@@ -24,6 +24,18 @@ public static class LanguageCatalog
             ["Source"] = "場所",
             ["PluginLoadFailed"] = "プラグイン {0} を読み込めませんでした: {1}",
             ["Language"] = "言語",
+            ["StreamId"] = "配信ID",
+            ["Email"] = "メール",
+            ["Password"] = "パスワード",
+            ["RememberLogin"] = "ログインを保存",
+            ["Connect"] = "接続",
+            ["Disconnect"] = "切断",
+            ["User"] = "ユーザー",
+            ["Time"] = "時刻",
+            ["Comment"] = "コメント",
+            ["StreamIdRequired"] = "配信IDを入力してください。",
+            ["Connected"] = "接続しました。",
+            ["Disconnected"] = "切断しました。",
         },
         ["en"] = new()
         {
@@ -36,6 +48,18 @@ public static class LanguageCatalog
             ["Source"] = "Source",
             ["PluginLoadFailed"] = "Could not load plugin {0}: {1}",
             ["Language"] = "Language",
+            ["StreamId"] = "Stream ID",
+            ["Email"] = "Email",
+            ["Password"] = "Password",
+            ["RememberLogin"] = "Remember login",
+            ["Connect"] = "Connect",
+            ["Disconnect"] = "Disconnect",
+            ["User"] = "User",
+            ["Time"] = "Time",
+            ["Comment"] = "Comment",
+            ["StreamIdRequired"] = "Enter a stream ID.",
+            ["Connected"] = "Connected.",
+            ["Disconnected"] = "Disconnected.",
         }
     };
 
