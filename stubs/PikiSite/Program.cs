@@ -47,9 +47,13 @@ public sealed class StubSite : IDisposable
         {
             while (listener.IsListening)
             {
-                HttpListenerContext context;
-                try { context = listener.GetContext(); } catch (Exception) { return; }
-                lock (streams) Answer(context);
+                // A client that hangs up mid-answer costs only its own request.
+                try
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    lock (streams) Answer(context);
+                }
+                catch (Exception) { }
             }
         }) { IsBackground = true }.Start();
     }
@@ -102,7 +106,7 @@ public sealed class StubSite : IDisposable
     }
 
     /// <summary>
-    /// The name's first letter on a colour taken from the name.
+    /// A disc on a background, both in colours taken from the name.
     /// </summary>
     private static Bitmap DrawAvatar(string name)
     {
@@ -110,8 +114,8 @@ public sealed class StubSite : IDisposable
         using Graphics graphics = Graphics.FromImage(picture);
         int hash = name.Aggregate(17, (h, c) => h * 31 + c);
         graphics.Clear(Color.FromArgb(255, hash & 0xFF, (hash >> 8) & 0xFF, (hash >> 16) & 0xFF));
-        using Font font = new(FontFamily.GenericSansSerif, 24);
-        graphics.DrawString(name.Substring(0, 1), font, Brushes.White, 8, 4);
+        using SolidBrush disc = new(Color.FromArgb(255, (hash >> 16) & 0xFF, hash & 0xFF, (hash >> 24) & 0xFF));
+        graphics.FillEllipse(disc, 8, 8, 32, 32);
         return picture;
     }
 
