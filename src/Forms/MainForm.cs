@@ -205,7 +205,8 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// Calls from PluginManager's worker thread are posted to the UI thread.
+    /// Calls from other threads (PluginManager's worker, the client's polling) are posted to the
+    /// UI thread.
     /// </summary>
     private void OnUi(Action action)
     {
