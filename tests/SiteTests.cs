@@ -51,6 +51,7 @@ public class SiteTests : IClassFixture<SiteFixture>
         BobSays("one", "two");
         ListView list = TestSupport.All<ListView>(form).Single();
         Assert.True(TestSupport.WaitFor(() => list.Items.Cast<ListViewItem>().Count(i => i.ImageIndex >= 0) == 2));
+        Assert.False(TestSupport.WaitFor(() => list.Items.Count > 2, 2));
         Assert.Equal(new[] { "Bob one", "Bob two" }, list.Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + " " + i.SubItems[2].Text));
         Assert.Equal(new Size(24, 24), list.SmallImageList.Images[list.Items[0].ImageIndex].Size);
     }
