@@ -59,7 +59,7 @@ public class SiteTests : IClassFixture<SiteFixture>
     [Fact]
     public void APictureThatCannotBeFetchedIsTheColouredSquare()
     {
-        TestSupport.Reset(new AppConfig { PluginEnabled = { ["comment-avatars"] = true } });
+        TestSupport.Reset();
         Image avatar = null;
         using PluginManager manager = new(new AppConfig { PluginEnabled = { ["comment-avatars"] = true } }, new JsonConfigStore<AppConfig>(System.IO.Path.GetTempFileName()), _ => { }, (_, image) => avatar = image, () => false, (_, _) => Task.CompletedTask);
         manager.LoadPlugins();
