@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Net;
@@ -60,12 +61,21 @@ public class SiteTests : IClassFixture<SiteFixture>
     public void APictureThatCannotBeFetchedIsTheColouredSquare()
     {
         TestSupport.Reset();
-        Image avatar = null;
-        using PluginManager manager = new(new AppConfig { PluginEnabled = { ["comment-avatars"] = true } }, new JsonConfigStore<AppConfig>(System.IO.Path.GetTempFileName()), _ => { }, (_, image) => avatar = image, () => false, (_, _) => Task.CompletedTask);
+        List<Image> avatars = new();
+        using PluginManager manager = new(new AppConfig { PluginEnabled = { ["comment-avatars"] = true } }, new JsonConfigStore<AppConfig>(System.IO.Path.GetTempFileName()), _ => { }, (_, image) => avatars.Add(image), () => false, (_, _) => Task.CompletedTask);
         manager.LoadPlugins();
+        // The plugins are reloaded while the first picture is still on its way, and comments go on.
+        TcpListener slow = new(IPAddress.Loopback, 0);
+        slow.Start();
+        manager.EnqueueComment(new ChatComment(DateTimeOffset.Now, "Nobody", "hi", "{}", "http://" + slow.LocalEndpoint + "/Nobody.png"));
+        Assert.True(TestSupport.WaitFor(slow.Pending));
+        Socket download = slow.AcceptSocket();
+        manager.LoadPlugins();
+        download.Close();
+        slow.Stop();
         manager.EnqueueComment(new ChatComment(DateTimeOffset.Now, "Nobody", "hi", "{}", Environment.GetEnvironmentVariable("PIKITTS_SITE_URL") + "avatars/Nobody.png"));
-        Assert.True(TestSupport.WaitFor(() => avatar != null));
-        Bitmap square = (Bitmap)avatar;
+        Assert.True(TestSupport.WaitFor(() => avatars.Count == 2));
+        Bitmap square = (Bitmap)avatars[1];
         Assert.Equal(square.GetPixel(5, 5), square.GetPixel(18, 18));
     }
 

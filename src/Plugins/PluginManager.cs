@@ -63,7 +63,7 @@ namespace PikiTTS.Plugins
         {
             // Disposes the current modules before their instances are replaced.
             foreach (PluginDescriptor p in plugins) p.Plugin.Dispose();
-            plugins.Clear();
+            lock (plugins) plugins.Clear();
             pluginText.Clear();
             // The bundled manifests must be on disk before the scan, so the bundled modules load
             // through the same path as external ones.
@@ -89,7 +89,10 @@ namespace PikiTTS.Plugins
 
         public async Task DispatchCommentAsync(ChatComment comment, CancellationToken cancellationToken)
         {
-            foreach (PluginDescriptor descriptor in plugins.Where(p => p.Enabled))
+            // The worker runs through a copy, so a reload on the UI thread cannot break the loop.
+            List<PluginDescriptor> enabled;
+            lock (plugins) enabled = plugins.Where(p => p.Enabled).ToList();
+            foreach (PluginDescriptor descriptor in enabled)
             {
                 // Modules run one after another in load order. A failure in one is reported and
                 // does not stop the rest.
@@ -176,7 +179,7 @@ namespace PikiTTS.Plugins
             // The text is registered before Initialize, so a module can already look up its own
             // strings while it initializes.
             plugin.Initialize(this);
-            plugins.Add(new PluginDescriptor { Plugin = plugin, Source = source, Enabled = appConfig.PluginEnabled[plugin.Id], Text = text });
+            lock (plugins) plugins.Add(new PluginDescriptor { Plugin = plugin, Source = source, Enabled = appConfig.PluginEnabled[plugin.Id], Text = text });
         }
 
         private void LoadExternalPlugins(string root)
