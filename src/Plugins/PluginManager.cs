@@ -178,7 +178,8 @@ namespace PikiTTS.Plugins
             pluginText[plugin.Id] = text;
             // The text is registered before Initialize, so a module can already look up its own
             // strings while it initializes.
-            plugin.Initialize(this);
+            try { plugin.Initialize(this); }
+            catch { plugin.Dispose(); throw; }
             lock (plugins) plugins.Add(new PluginDescriptor { Plugin = plugin, Source = source, Enabled = appConfig.PluginEnabled[plugin.Id], Text = text });
         }
 
@@ -197,8 +198,8 @@ namespace PikiTTS.Plugins
                     if (t == null) continue;
                     ICommentPlugin plugin = Activator.CreateInstance(t) as ICommentPlugin;
                     // If two manifests give the same Id, the first one found wins and later ones
-                    // are skipped.
-                    if (plugin == null || plugins.Any(p => p.Plugin.Id == plugin.Id)) continue;
+                    // are disposed and skipped.
+                    if (plugin == null || plugins.Any(p => p.Plugin.Id == plugin.Id)) { plugin?.Dispose(); continue; }
                     AddPlugin(plugin, dir, manifest);
                 }
                 catch (Exception ex)
