@@ -17,9 +17,10 @@ using Xunit;
 namespace PikiTTS.Tests;
 
 /// <summary>
-/// The app against the stand-in site, started here on a free port.
+/// The app against the stand-in site, started here on a free port. It stays open to the end of
+/// the run: closing it just before the test domain unloads made Mono abort now and then.
 /// </summary>
-public sealed class SiteFixture : IDisposable
+public sealed class SiteFixture
 {
     public readonly StubSite Site;
 
@@ -33,8 +34,6 @@ public sealed class SiteFixture : IDisposable
         Site = new StubSite(port, new[] { "alice@example.com:secret:Alice", "bob@example.com:pw:Bob" });
         Site.Start();
     }
-
-    public void Dispose() => Site.Dispose();
 }
 
 public class SiteTests : IClassFixture<SiteFixture>
